@@ -328,6 +328,7 @@ namespace Welletec.Pilot.Barcode
                     angleAttribute.Remove();
                 }
 
+                CanvasConvertToDpiPoints(textBlock);
                 var textBlockStr = ParseTextNoteTextBlock(textBlock.ToString()) as TextBlock;
 
                 if (textBlockStr != null)
