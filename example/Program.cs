@@ -6,7 +6,7 @@ namespace Welletec.Pilot.Barcode.Example
 {
     public static class Program
     {
-        // Offsets and height accept units; with Right and Bottom the offsets count back from the page's corner.
+        // Offsets and height accept units; with Right and Bottom, negative offsets move the barcode in from the corner.
         private const string BARCODE_CONFIGURATION =
             "<Barcode OffsetX=\"-1cm\" OffsetY=\"-1cm\" Height=\"1cm\" Scale=\"0.8\" HorizontalAlignment=\"Right\" VerticalAlignment=\"Bottom\" />";
 
