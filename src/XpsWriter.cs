@@ -141,7 +141,7 @@ namespace Welletec.Pilot.Barcode
                     var pagePart = package.GetParts().FirstOrDefault(p => p.ContentType == "application/vnd.ms-package.xps-fixedpage+xml");
                     var fontPart = package.GetParts().FirstOrDefault(p => p.ContentType == "application/vnd.ms-package.obfuscated-opentype");
 
-                    var fontStream = fontPart.GetStream().CreateMemoryStream();
+                    var fontStream = fontPart?.GetStream().CreateMemoryStream();
 
                     using (var reader = XmlReader.Create(pagePart.GetStream()))
                     {
@@ -154,7 +154,7 @@ namespace Welletec.Pilot.Barcode
                         canvasWriter.WriteRaw("</Canvas>");
 
                         canvasWriter.Close();
-                        return new Tuple<string, Uri, Stream>(resultXmlString.ToString(), fontPart.Uri, fontStream);
+                        return new Tuple<string, Uri, Stream>(resultXmlString.ToString(), fontPart?.Uri, fontStream);
                     }
                 }
             }
