@@ -70,8 +70,8 @@ namespace Welletec.Pilot.Barcode
                     var xNamespace = firstPageXml.GetDefaultNamespace();
                     var docWidthAttribute = firstPageXml.Attribute("Width");
                     var docWidth = docWidthAttribute != null ? Double.Parse(docWidthAttribute.Value, CultureInfo.InvariantCulture) : 0;
-                    var docHeightAttibute = firstPageXml.Attribute("Height");
-                    var docHeight = docHeightAttibute != null ? Double.Parse(docHeightAttibute.Value, CultureInfo.InvariantCulture) : 0;
+                    var docHeightAttribute = firstPageXml.Attribute("Height");
+                    var docHeight = docHeightAttribute != null ? Double.Parse(docHeightAttribute.Value, CultureInfo.InvariantCulture) : 0;
                     AlignBarcodeOnPage(docWidth, docHeight, ref barcode);
 
                     // Парсим текст со штампов
@@ -259,8 +259,8 @@ namespace Welletec.Pilot.Barcode
                 var firstPageXml = XElement.Load(firstPage.GetStream());
                 var docWidthAttribute = firstPageXml.Attribute("Width");
                 var docWidth = docWidthAttribute != null ? Double.Parse(docWidthAttribute.Value, CultureInfo.InvariantCulture) : 0;
-                var docHeightAttibute = firstPageXml.Attribute("Height");
-                var docHeight = docHeightAttibute != null ? Double.Parse(docHeightAttibute.Value, CultureInfo.InvariantCulture) : 0;
+                var docHeightAttribute = firstPageXml.Attribute("Height");
+                var docHeight = docHeightAttribute != null ? Double.Parse(docHeightAttribute.Value, CultureInfo.InvariantCulture) : 0;
 
                 return new Tuple<double, double>(docWidth, docHeight);
             }
@@ -532,7 +532,7 @@ namespace Welletec.Pilot.Barcode
                         PackageStore.AddPackage(packageUri, resultPackage);
                         using (var resultXps = new XpsDocument(resultPackage, CompressionOption.Normal, packageUri.AbsoluteUri))
                         {
-                            var resulXpstWriter = XpsDocument.CreateXpsDocumentWriter(resultXps);
+                            var resultXpsWriter = XpsDocument.CreateXpsDocumentWriter(resultXps);
                             var sourceDocumentReader = targetSequenceReader.FixedDocuments.FirstOrDefault();
                             var sourcePageReader = sourceDocumentReader.FixedPages.FirstOrDefault();
                             var pageContent = new PageContent();
@@ -559,7 +559,7 @@ namespace Welletec.Pilot.Barcode
                             canvas.Arrange(rectangle);
                             canvas.UpdateLayout();
 
-                            resulXpstWriter.Write(canvas);
+                            resultXpsWriter.Write(canvas);
 
                             canvas.Children.Clear();
 
