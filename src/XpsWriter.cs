@@ -83,10 +83,10 @@ namespace Welletec.Pilot.Barcode
                     if (barcode != null && barcode.Item1 != null)
                     {
                         // Парсим штрихкод
-                        var parseXml2 = TryParseXml(barcode.Item1.Item1);
+                        var barcodeXml = TryParseXml(barcode.Item1.Item1);
 
-                        if (parseXml2 != null)
-                            firstPageXml.Add(parseXml2);
+                        if (barcodeXml != null)
+                            firstPageXml.Add(barcodeXml);
                     }
 
                     foreach (var element in firstPageXml.DescendantsAndSelf())
@@ -329,10 +329,10 @@ namespace Welletec.Pilot.Barcode
                 }
 
                 CanvasConvertToDpiPoints(textBlock);
-                var textBlockStr = ParseTextNoteTextBlock(textBlock.ToString()) as TextBlock;
+                var parsedTextBlock = ParseTextNoteTextBlock(textBlock.ToString()) as TextBlock;
 
-                if (textBlockStr != null)
-                    textBlocks.Add(new Tuple<TextBlock, double>(textBlockStr, Convert.ToDouble(angle, CultureInfo.InvariantCulture)));
+                if (parsedTextBlock != null)
+                    textBlocks.Add(new Tuple<TextBlock, double>(parsedTextBlock, Convert.ToDouble(angle, CultureInfo.InvariantCulture)));
             }
 
             return textBlocks.Count == 0 ? null : GenerateGlyphsFromTextBlocks(textBlocks, pageWidth, pageHeight);
@@ -340,7 +340,7 @@ namespace Welletec.Pilot.Barcode
 
         private void CanvasConvertToDpiPoints(XElement textBlock)
         {
-            var hitCanvasAttr = new List<string>
+            var canvasAttrNames = new List<string>
             {
                 "Canvas.Top",
                 "Canvas.Left",
@@ -349,7 +349,7 @@ namespace Welletec.Pilot.Barcode
             };
 
             // сделаем pt из mm
-            foreach (var canvasAttrName in hitCanvasAttr)
+            foreach (var canvasAttrName in canvasAttrNames)
             {
                 var canvasAttr = textBlock.Attribute(canvasAttrName);
                 if (canvasAttr != null)
@@ -402,19 +402,19 @@ namespace Welletec.Pilot.Barcode
             if (textLabels == null || textLabels.Count == 0)
                 return string.Empty;
 
-            var tempStr = new StringBuilder();
+            var canvasXml = new StringBuilder();
 
-            tempStr.AppendFormat(CultureInfo.InvariantCulture, "<Canvas Name=\"{0}\" RenderTransform=\"1, 0, 0, 1, 0, 0\">",
+            canvasXml.AppendFormat(CultureInfo.InvariantCulture, "<Canvas Name=\"{0}\" RenderTransform=\"1, 0, 0, 1, 0, 0\">",
                 textBlockCanvasName);
 
             foreach (var textLabel in textLabels)
             {
-                tempStr.Append(textLabel.Item1);
+                canvasXml.Append(textLabel.Item1);
             }
 
-            tempStr.Append("</Canvas>");
+            canvasXml.Append("</Canvas>");
 
-            return tempStr.ToString();
+            return canvasXml.ToString();
         }
         
         private static void AlignBarcodeOnPage(double pageWidth, double pageHeight, 
@@ -444,9 +444,9 @@ namespace Welletec.Pilot.Barcode
             if (parseXml.Attribute("Name").Value.Equals("barcode"))
             {
                 // Создадим преобразования
-                var textRenderAttr = parseXml.Attribute("RenderTransform");
-                var tempStr = textRenderAttr.Value.Split(',');
-                var renderMatrix = tempStr.Select(t => Double.Parse(t, CultureInfo.InvariantCulture)).ToArray();
+                var renderTransformAttr = parseXml.Attribute("RenderTransform");
+                var transformValues = renderTransformAttr.Value.Split(',');
+                var renderMatrix = transformValues.Select(t => Double.Parse(t, CultureInfo.InvariantCulture)).ToArray();
 
                 barcodeWidth *= renderMatrix[0];
                 barcodeHeight *= renderMatrix[3];
@@ -501,14 +501,14 @@ namespace Welletec.Pilot.Barcode
                 }
 
                 // Применим преобразование
-                var textBlockMatrix = new Matrix(renderMatrix[0], renderMatrix[1], renderMatrix[2], renderMatrix[3], 
+                var barcodeMatrix = new Matrix(renderMatrix[0], renderMatrix[1], renderMatrix[2], renderMatrix[3], 
                     renderMatrix[4], renderMatrix[5]);
 
-                textBlockMatrix.RotateAt(barcode.Item4, renderMatrix[4] + barcodeWidth / 2, renderMatrix[5] + barcodeHeight / 2);
+                barcodeMatrix.RotateAt(barcode.Item4, renderMatrix[4] + barcodeWidth / 2, renderMatrix[5] + barcodeHeight / 2);
 
-                textRenderAttr.SetValue(String.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3},{4},{5}",
-                    textBlockMatrix.M11, textBlockMatrix.M12, textBlockMatrix.M21, textBlockMatrix.M22, textBlockMatrix.OffsetX,
-                    textBlockMatrix.OffsetY));
+                renderTransformAttr.SetValue(String.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3},{4},{5}",
+                    barcodeMatrix.M11, barcodeMatrix.M12, barcodeMatrix.M21, barcodeMatrix.M22, barcodeMatrix.OffsetX,
+                    barcodeMatrix.OffsetY));
             }
 
             barcode = new Tuple<Tuple<string, Uri, Stream>, HorizontalAlignment, VerticalAlignment, double>(
@@ -525,18 +525,18 @@ namespace Welletec.Pilot.Barcode
 
                 try
                 {
-                    using (var targetXps = new XpsDocument(xpsPackage, CompressionOption.Normal, packageName.AbsoluteUri))
+                    using (var sourceXps = new XpsDocument(xpsPackage, CompressionOption.Normal, packageName.AbsoluteUri))
                     {
-                        var targetSequenceReader = targetXps.FixedDocumentSequenceReader;
+                        var sourceSequenceReader = sourceXps.FixedDocumentSequenceReader;
                         var resultPackage = Package.Open(new MemoryStream(), FileMode.Create, FileAccess.ReadWrite);
                         PackageStore.AddPackage(packageUri, resultPackage);
                         using (var resultXps = new XpsDocument(resultPackage, CompressionOption.Normal, packageUri.AbsoluteUri))
                         {
                             var resultXpsWriter = XpsDocument.CreateXpsDocumentWriter(resultXps);
-                            var sourceDocumentReader = targetSequenceReader.FixedDocuments.FirstOrDefault();
+                            var sourceDocumentReader = sourceSequenceReader.FixedDocuments.FirstOrDefault();
                             var sourcePageReader = sourceDocumentReader.FixedPages.FirstOrDefault();
                             var pageContent = new PageContent();
-                            ((IUriContext)pageContent).BaseUri = PackUriHelper.Create(targetXps.Uri, sourceDocumentReader.Uri);
+                            ((IUriContext)pageContent).BaseUri = PackUriHelper.Create(sourceXps.Uri, sourceDocumentReader.Uri);
                             pageContent.Source = PackUriHelper.GetRelativeUri(sourceDocumentReader.Uri, sourcePageReader.Uri);
                             var fixedPage = pageContent.GetPageRoot(false);
                             double width = fixedPage.Width;
@@ -576,7 +576,7 @@ namespace Welletec.Pilot.Barcode
 
         private static MemoryStream GetEmptyXps()
         {
-            const string fixedPage1 = "<FixedPage xmlns=\"{0}\" xmlns:x=\"{1}\" xml:lang=\"und\" Width=\"793.76\" Height=\"1122.56\">\r\n" +
+            const string FIXED_PAGE_FORMAT = "<FixedPage xmlns=\"{0}\" xmlns:x=\"{1}\" xml:lang=\"und\" Width=\"793.76\" Height=\"1122.56\">\r\n" +
                               "                              <FixedPage.Resources>    \r\n" +
                               "                              </FixedPage.Resources> \r\n" +
                               "                            </FixedPage>";
@@ -596,7 +596,7 @@ namespace Welletec.Pilot.Barcode
                         var fdWriter = fdSequenceWriter.AddFixedDocument();
                         var fpWriter = fdWriter.AddFixedPage();
 
-                        fpWriter.XmlWriter.WriteRaw(string.Format(new CultureInfo("en-US"), fixedPage1, "http://schemas.microsoft.com/xps/2005/06", "http://schemas.microsoft.com/xps/2005/06/resourcedictionary-key"));
+                        fpWriter.XmlWriter.WriteRaw(string.Format(new CultureInfo("en-US"), FIXED_PAGE_FORMAT, "http://schemas.microsoft.com/xps/2005/06", "http://schemas.microsoft.com/xps/2005/06/resourcedictionary-key"));
 
                         fpWriter.Commit();
                         fdWriter.Commit();
