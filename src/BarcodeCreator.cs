@@ -99,8 +99,7 @@ namespace Welletec.Pilot.Barcode
             }
             sb.Append("</Canvas>");
             // The Uri and Stream come from glyph generation and are null when no text is shown.
-            tuple = new Tuple<string, Uri, Stream>(sb.ToString(), tuple.Item2, tuple.Item3);
-            return tuple;
+            return new Tuple<string, Uri, Stream>(sb.ToString(), tuple.Item2, tuple.Item3);
         }
 
         private static int GetEndX(BitMatrix matrix, int currentPosX)

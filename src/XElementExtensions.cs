@@ -105,7 +105,7 @@ namespace Welletec.Pilot.Barcode
                 angle = double.Parse(attr.Value, CultureInfo.InvariantCulture);
             }
 
-            var barCode = new Barcode
+            return new Barcode
                               {
                                   Angle = angle,
                                   VerticalAlignment = valign,
@@ -117,7 +117,6 @@ namespace Welletec.Pilot.Barcode
                                   OffsetX = offsetX,
                                   OffsetY = offsetY
                               };
-            return barCode;
         }
     }
 }

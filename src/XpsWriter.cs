@@ -539,9 +539,7 @@ namespace Welletec.Pilot.Barcode
                             ((IUriContext)pageContent).BaseUri = PackUriHelper.Create(sourceXps.Uri, sourceDocumentReader.Uri);
                             pageContent.Source = PackUriHelper.GetRelativeUri(sourceDocumentReader.Uri, sourcePageReader.Uri);
                             var fixedPage = pageContent.GetPageRoot(false);
-                            double width = fixedPage.Width;
-                            double height = fixedPage.Height;
-                            var size = new Size(width, height);
+                            var size = new Size(fixedPage.Width, fixedPage.Height);
 
                             fixedPage.Measure(size);
                             fixedPage.Arrange(new Rect(new System.Windows.Point(), size));
@@ -555,8 +553,7 @@ namespace Welletec.Pilot.Barcode
                             }
 
                             canvas.Measure(size);
-                            var rectangle = new Rect(new System.Windows.Point(), size);
-                            canvas.Arrange(rectangle);
+                            canvas.Arrange(new Rect(new System.Windows.Point(), size));
                             canvas.UpdateLayout();
 
                             resultXpsWriter.Write(canvas);
