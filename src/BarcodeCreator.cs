@@ -43,7 +43,7 @@ namespace Welletec.Pilot.Barcode
 
             // The scale fills both diagonal slots of the matrix and the offsets fill the
             // translation slots, so bar widths are in matrix modules before scaling.
-            sb.AppendFormat(CultureInfo.InvariantCulture, "<Canvas Name=\"barcode\" RenderTransform=\"{2}, 0, 0, {2}, {0}, {1}\">", offsetX, offsetY, scale);
+            sb.AppendFormat(CultureInfo.InvariantCulture, "<Canvas Name=\"" + Constants.BAR_CODE_ATTRIBUTE_NAME + "\" RenderTransform=\"{2}, 0, 0, {2}, {0}, {1}\">", offsetX, offsetY, scale);
             if (!textOnly)
             {
                 // Each run of dark modules in row 0 becomes one rectangle. Setting x to the run

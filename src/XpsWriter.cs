@@ -441,7 +441,7 @@ namespace Welletec.Pilot.Barcode
                 barcodeHeight = Double.Parse(barcodeTextSize[1], CultureInfo.InvariantCulture);
             }
 
-            if (parseXml.Attribute("Name").Value.Equals("barcode"))
+            if (parseXml.Attribute("Name").Value.Equals(Constants.BAR_CODE_ATTRIBUTE_NAME))
             {
                 // Создадим преобразования
                 var renderTransformAttr = parseXml.Attribute("RenderTransform");
